@@ -1,0 +1,1 @@
+public class Controls_BRADETOFooterControl : System.Web.UI.UserControl { }

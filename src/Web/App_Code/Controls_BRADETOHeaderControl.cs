@@ -1,0 +1,1 @@
+public class Controls_BRADETOHeaderControl : System.Web.UI.UserControl { }

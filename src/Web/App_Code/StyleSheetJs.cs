@@ -1,0 +1,1 @@
+public class StyleSheetJs : System.Web.UI.UserControl { }

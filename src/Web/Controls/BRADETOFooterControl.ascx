@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Controls_BRADETOFooterControl" %>
+<p>BRADETO Titan Server web interface</p>
