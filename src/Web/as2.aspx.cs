@@ -216,10 +216,6 @@ public class As2InboundPage : BRADETOPage, System.Web.SessionState.IRequiresSess
                         resultStream.Seek(0, 0);
                         result = resultStream.Write(m_as2.EDIData.DataB, (ulong)(m_as2.EDIData.DataB.GetLongLength(0)));
                         resultStream.Close(1);
-                        if (result.ErrorCode != 0)
-                        {
-                            throw new System.Exception("AS2: Unable to write inbound EDI data: " + m_pServer.GetErrorMessage(result.ErrorCode));
-                        }
                     }
                 }
                 else
@@ -236,8 +232,11 @@ public class As2InboundPage : BRADETOPage, System.Web.SessionState.IRequiresSess
                     {
                         m_pServer.SetLastError(result.ErrorCode, m_pServer.GetErrorMessage(result.ErrorCode));
                     } // if
-                    throw new System.Exception("AS2: Unable to write inbound EDI data: " + m_pServer.GetErrorMessage(result.ErrorCode));
                 } // if
+                if (result.ErrorCode != 0)
+                {
+                    throw new System.Exception("AS2: Unable to write inbound EDI data: " + m_pServer.GetErrorMessage(result.ErrorCode));
+                }
             }
         }
         catch (Exception ex)
