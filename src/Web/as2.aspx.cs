@@ -140,7 +140,7 @@ public class As2InboundPage : BRADETOPage, System.Web.SessionState.IRequiresSess
                 m_pServer.LogException("AS2: Unable to retrieve AS2PartnerId from Server Params.");
                 throw new System.Exception("AS2: Unable to retrieve AS2PartnerId from Server Params.");
             }
-            strDBPartnerId = ((string)result.Result);
+            strDBPartnerId = (string)result.Result;
 
             if (!m_as2.AS2To.Equals(strDBPartnerId))
             {
@@ -214,7 +214,7 @@ public class As2InboundPage : BRADETOPage, System.Web.SessionState.IRequiresSess
                     if (resultStream != null)
                     {
                         resultStream.Seek(0, 0);
-                        result = resultStream.Write(m_as2.EDIData.DataB, (ulong)(m_as2.EDIData.DataB.GetLongLength(0)));
+                        result = resultStream.Write(m_as2.EDIData.DataB, (ulong)m_as2.EDIData.DataB.GetLongLength(0));
                         resultStream.Close(1);
                     }
                 }
